@@ -16,6 +16,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Attribute = Org.BouncyCastle.Asn1.Cms.Attribute;
+using IssuerAndSerialNumber = Org.BouncyCastle.Asn1.Cms.IssuerAndSerialNumber;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace Quadatro.SignerLibrary.Services

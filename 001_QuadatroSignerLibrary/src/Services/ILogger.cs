@@ -31,3 +31,10 @@ public interface ISimpleLogger
     void LogError(string message, params object[] args);
     void LogError(Exception ex, string message, params object[] args);
 }
+
+/// <summary>
+/// The logger of one category: T names the class that logs.
+/// </summary>
+public interface ISimpleLogger<T> : ISimpleLogger
+{
+}
