@@ -266,6 +266,8 @@ namespace Quadatro.SignerLibrary
                 var signedData = await _advancedSignatureService.SignFileAsync(filePath, device, pin, request);
                 return new SignedDataResponse
                 {
+                    Success = signedData.Success,
+                    ErrorMessage = signedData.ErrorMessage,
                     SignedData = signedData.SignedData,
                     OriginalFileName = System.IO.Path.GetFileName(filePath),
                     SignatureFormat = request.SignatureFormat

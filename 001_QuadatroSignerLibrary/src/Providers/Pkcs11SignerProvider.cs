@@ -126,7 +126,17 @@ namespace Quadatro.SignerLibrary.Providers
                 var session = slot.OpenSession(SessionType.ReadWrite);
                 // A wrong PIN throws from Login; the opened session is then not cached and not
                 // closed here, and the fields keep the reset values from DisposeSessionInternal.
-                session.Login(CKU.CKU_USER, pin);
+                try
+                {
+                    session.Login(CKU.CKU_USER, pin);
+                }
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                {
+                    // The token's login belongs to the whole process, so another provider
+                    // instance may hold it; logging out and in again still checks this PIN.
+                    session.Logout();
+                    session.Login(CKU.CKU_USER, pin);
+                }
 
                 // Cache'e kaydet
                 _cachedLibrary = library;

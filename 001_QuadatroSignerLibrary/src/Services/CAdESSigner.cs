@@ -302,8 +302,7 @@ namespace Quadatro.SignerLibrary.Services
             // Version 1 goes with an IssuerAndSerialNumber signer identifier.
             DerInteger version = new DerInteger(1);
 
-            IssuerAndSerialNumber issuerAndSerial = new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber);
-            DerSequence signerIdentifier = new DerSequence(issuerAndSerial);
+            IssuerAndSerialNumber signerIdentifier = new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber);
 
             AlgorithmIdentifier digestAlgId = new AlgorithmIdentifier(digestAlgOid);
             // Implicit tag [0] replaces the SET tag of the signed attributes; the bytes signed
@@ -315,9 +314,9 @@ namespace Quadatro.SignerLibrary.Services
             DerSet signerInfos = new DerSet(signerInfo);
 
             DerInteger vers = new DerInteger(1);
-            // The certificates field is implicit [0] over a SEQUENCE holding one more SEQUENCE
-            // that wraps the certificate.
-            DerSequence signedData = new DerSequence(vers, digestAlgSet, encapsulatedContent, new DerTaggedObject(false, 0, new DerSequence(certSeq)), signerInfos);
+            // The certificates field is implicit [0] over certSeq, so it holds the certificate
+            // itself.
+            DerSequence signedData = new DerSequence(vers, digestAlgSet, encapsulatedContent, new DerTaggedObject(false, 0, certSeq), signerInfos);
             DerObjectIdentifier contentType = new DerObjectIdentifier("1.2.840.113549.1.7.2");
             DerSequence contentInfo = new DerSequence(contentType, new DerTaggedObject(0, signedData));
 

@@ -103,23 +103,24 @@ namespace Quadatro.SignerLibrary.Services
                 string formattedMessage = message;
                 
                 // Eğer mesajda {Key} formatı varsa, {0} formatına çevir
+                int searchFrom = 0;
                 for (int i = 0; i < args.Length; i++)
                 {
-                    // Mesajdaki ilk {...} parametresini bul
-                    int startIndex = formattedMessage.IndexOf('{');
-                    // The next search again finds the first '{', which is now the "{0}" just
-                    // written, so placeholders after the first are never renumbered; a message
-                    // with two or more placeholders fails in string.Format and comes back
-                    // unformatted.
+                    // Mesajdaki sıradaki {...} parametresini bul
+                    int startIndex = formattedMessage.IndexOf('{', searchFrom);
+                    // Each search starts after the "{i}" just written, so every placeholder is
+                    // renumbered in turn.
                     if (startIndex >= 0)
                     {
                         int endIndex = formattedMessage.IndexOf('}', startIndex);
                         if (endIndex > startIndex)
                         {
                             // {...} formatını {i} formatıyla değiştir
+                            string placeholder = "{" + i + "}";
                             formattedMessage = formattedMessage.Substring(0, startIndex) +
-                                              "{" + i + "}" +
+                                              placeholder +
                                               formattedMessage.Substring(endIndex + 1);
+                            searchFrom = startIndex + placeholder.Length;
                         }
                     }
                 }
