@@ -96,21 +96,17 @@ namespace tr.gov.tubitak.uekae.esya.api.crypto.alg
         }
 
         /// <summary>
-        /// The signature algorithm that goes with a public key algorithm (RSA or EC key) or a
-        /// signature algorithm identifier, and the identifier's parameters.
+        /// The signature algorithm that goes with a public key algorithm (RSA or EC key), and the
+        /// identifier's parameters.
         /// </summary>
         public static Pair<SignatureAlg, Asn1Encodable> fromAlgorithmIdentifier(AlgorithmIdentifier algorithm)
         {
             string oid = algorithm.Algorithm.Id;
             SignatureAlg alg;
-            if (oid == PkcsObjectIdentifiers.RsaEncryption.Id || oid == PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id)
+            if (oid == PkcsObjectIdentifiers.RsaEncryption.Id)
                 alg = RSA_SHA256;
-            else if (oid == X9ObjectIdentifiers.IdECPublicKey.Id || oid == X9ObjectIdentifiers.ECDsaWithSha256.Id)
+            else if (oid == X9ObjectIdentifiers.IdECPublicKey.Id)
                 alg = ECDSA_SHA256;
-            else if (oid == X9ObjectIdentifiers.ECDsaWithSha384.Id)
-                alg = ECDSA_SHA384;
-            else if (oid == X9ObjectIdentifiers.ECDsaWithSha512.Id)
-                alg = ECDSA_SHA512;
             else
                 throw new ArgumentException("Desteklenmeyen algoritma: " + oid);
             return new Pair<SignatureAlg, Asn1Encodable>(alg, algorithm.Parameters);

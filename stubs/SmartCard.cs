@@ -22,7 +22,7 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.util
 
     public static class SmartOp
     {
-        public const string ModuleVariable = "SIGNLIB_PKCS11_MODULE";
+        private const string ModuleVariable = "SIGNLIB_PKCS11_MODULE";
 
         internal static string ModulePath =>
             Environment.GetEnvironmentVariable(ModuleVariable) ?? "/usr/lib/softhsm/libsofthsm2.so";
@@ -56,8 +56,6 @@ namespace tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11
         }
 
         internal string LibraryPath { get; }
-
-        public override string ToString() => LibraryPath;
     }
 
     /// <summary>Sessions on the card's slots, by handle.</summary>

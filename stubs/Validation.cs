@@ -39,13 +39,6 @@ namespace tr.gov.tubitak.uekae.esya.api.certificate.validation
     {
         private DateTime? _baseValidationTime;
 
-        internal ValidationSystem(ValidationPolicy policy)
-        {
-            Policy = policy;
-        }
-
-        internal ValidationPolicy Policy { get; }
-
         /// <summary>The time validation is made for; now when it is not set.</summary>
         internal DateTime BaseValidationTime => _baseValidationTime ?? DateTime.UtcNow;
 
@@ -79,7 +72,8 @@ namespace tr.gov.tubitak.uekae.esya.api.certificate.validation
     {
         public static ValidationSystem createValidationSystem(ValidationPolicy policy)
         {
-            return new ValidationSystem(policy ?? throw new ArgumentNullException(nameof(policy)));
+            if (policy == null) throw new ArgumentNullException(nameof(policy));
+            return new ValidationSystem();
         }
 
         public static CertificateStatusInfo validateCertificate(ValidationSystem system, ECertificate certificate)

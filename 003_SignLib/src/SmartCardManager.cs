@@ -14,6 +14,8 @@ namespace GarviRen.EImza.SignLib
     {
         private static readonly SmartCardManager _instance = new SmartCardManager();
 
+        private readonly object _lock = new object();
+
         private SmartCard _card;
         private long _session;
 
@@ -30,7 +32,7 @@ namespace GarviRen.EImza.SignLib
         /// </summary>
         public ECertificate getSignatureCertificate(bool checkIsQualified, bool checkIsNonRepudiation)
         {
-            lock (this)
+            lock (_lock)
             {
                 string[] terminals = SmartOp.getCardTerminals();
                 if (terminals.Length == 0)
@@ -54,7 +56,7 @@ namespace GarviRen.EImza.SignLib
 
         public void logout()
         {
-            lock (this)
+            lock (_lock)
             {
                 if (_card == null) return;
                 _card.closeSession(_session);

@@ -86,7 +86,7 @@ namespace draleVio.EImza.Forms
             // machine is named by the setting Pkcs11Module.
             string modul = ConfigurationManager.AppSettings["Pkcs11Module"];
             var yollar = Pkcs11PathConfiguration.GetAvailablePaths();
-            if (!string.IsNullOrEmpty(modul) && File.Exists(modul) && !yollar.Contains(modul)) yollar.Add(modul);
+            if (!string.IsNullOrEmpty(modul) && !yollar.Contains(modul)) yollar.Add(modul);
 
             using (var servis = new QuadatroSignerService())
             {
