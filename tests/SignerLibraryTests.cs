@@ -8,6 +8,8 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
+using Org.BouncyCastle.Asn1.Ess;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
 using Quadatro.SignerLibrary;
 using Quadatro.SignerLibrary.Models;
@@ -91,6 +93,10 @@ namespace Program.Tests
             var cert = cms.GetCertificates("Collection").GetMatches(signer.SignerID).Cast<Org.BouncyCastle.X509.X509Certificate>().Single();
             Assert.True(signer.Verify(cert));
             Assert.Equal("<recete>1</recete>", Encoding.UTF8.GetString((byte[])cms.SignedContent.GetContent()));
+            var signingCertificate = signer.SignedAttributes[PkcsObjectIdentifiers.IdAASigningCertificateV2];
+            Assert.NotNull(signingCertificate);
+            byte[] certHash = SigningCertificateV2.GetInstance(signingCertificate.AttrValues[0]).GetCerts()[0].GetCertHash();
+            Assert.Equal(SHA256.Create().ComputeHash(cert.GetEncoded()), certHash);
         }
 
         [Fact]

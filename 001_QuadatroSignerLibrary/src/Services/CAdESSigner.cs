@@ -239,8 +239,8 @@ namespace Quadatro.SignerLibrary.Services
             Asn1Encodable essCert;
             DerObjectIdentifier oid;
 
-            // With SHA-384 the V2 form must name the hash algorithm explicitly; the SHA-256 branch
-            // uses the V1 attribute, whose ESSCertID holds only the hash and issuer/serial.
+            // With SHA-384 the V2 form must name the hash algorithm explicitly; with SHA-256, the
+            // V2 default, the ESSCertIDv2 leaves it out and holds only the hash and issuer/serial.
             if (useSha384)
             {
                 AlgorithmIdentifier sha384Algid = new AlgorithmIdentifier(
@@ -252,7 +252,7 @@ namespace Quadatro.SignerLibrary.Services
             else
             {
                 essCert = new DerSequence(certHashOctet, issuerSerial);
-                oid = PkcsObjectIdentifiers.IdAASigningCertificate;
+                oid = PkcsObjectIdentifiers.IdAASigningCertificateV2;
             }
 
             // Wraps the single certificate ID in the outer SigningCertificate SEQUENCE, giving a
