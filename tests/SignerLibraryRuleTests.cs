@@ -1,6 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Utilities;
+using Quadatro.SignerLibrary.Models;
 using Quadatro.SignerLibrary.Services;
 using Xunit;
 
@@ -22,6 +34,44 @@ namespace Program.Tests
 
             Assert.Equal(tcNumber, info.TurkishIdNumber);
             Assert.Equal(fullName, info.FullName);
+        }
+
+        [Fact]
+        public async Task XadesEcdsaSignatureValueIsTheRawRAndSOfTheCard()
+        {
+            byte[] certificate = TestCertificates.CreateEcc("CN=AHMET YILMAZ, C=TR", out var keys);
+            var device = new DeviceInfo { Type = "PKCS#11", Certificate = new CertificateInfo { RawData = certificate } };
+
+            byte[] signed = await new XAdESSigner(new EcdsaCard(keys.Private)).SignXmlEnvelopingAsync(Encoding.UTF8.GetBytes("<recete>1</recete>"), device, "1234", new SignRequest());
+
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(Encoding.UTF8.GetString(signed));
+            var signedInfo = new XmlDocument { PreserveWhitespace = true };
+            signedInfo.LoadXml(doc.GetElementsByTagName("ds:SignedInfo")[0].OuterXml);
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(signedInfo);
+            byte[] hash = SHA256.Create().ComputeHash((Stream)c14n.GetOutput(typeof(Stream)));
+            byte[] value = Convert.FromBase64String(doc.GetElementsByTagName("ds:SignatureValue")[0].InnerText);
+            var verifier = new ECDsaSigner();
+            verifier.Init(false, keys.Public);
+            Assert.Equal(64, value.Length);
+            Assert.True(verifier.VerifySignature(hash, new BigInteger(1, value, 0, 32), new BigInteger(1, value, 32, 32)));
+        }
+
+        /// <summary>An ECDSA card as PKCS#11's CKM_ECDSA answers: r and s of the given hash, 32 bytes each.</summary>
+        private class EcdsaCard : ISignatureDeviceService
+        {
+            private readonly AsymmetricKeyParameter _key;
+            public EcdsaCard(AsymmetricKeyParameter key) => _key = key;
+            public Task<byte[]> SignDataAsync(byte[] data, DeviceInfo deviceInfo, string pin, string hashAlgorithm)
+            {
+                var signer = new ECDsaSigner();
+                signer.Init(true, _key);
+                BigInteger[] rs = signer.GenerateSignature(data);
+                return Task.FromResult(BigIntegers.AsUnsignedByteArray(32, rs[0]).Concat(BigIntegers.AsUnsignedByteArray(32, rs[1])).ToArray());
+            }
+            public Task<List<DeviceInfo>> DetectDevicesAsync(bool includeWindowsCng, bool includePkcs11, bool includePcsc) => throw new NotSupportedException();
+            public Task<bool> VerifyPinAsync(DeviceInfo deviceInfo, string pin) => throw new NotSupportedException();
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -12,7 +13,9 @@ using Org.BouncyCastle.Asn1.Ess;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
 using Quadatro.SignerLibrary;
+using Quadatro.SignerLibrary.Core;
 using Quadatro.SignerLibrary.Models;
+using Quadatro.SignerLibrary.Providers;
 using Quadatro.SignerLibrary.Services;
 using Xunit;
 
@@ -67,6 +70,20 @@ namespace Program.Tests
 
             Assert.True(await _service.VerifyPinAsync(device, SoftHsmToken.Pin));
             Assert.False(await _service.VerifyPinAsync(device, "0000"));
+        }
+
+        [Fact]
+        public async Task SigningWithAWrongPinTriesItOnTheTokenOnce()
+        {
+            var device = await TokenAsync();
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pkcs11_debug.log");
+            long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+
+            await Assert.ThrowsAnyAsync<Exception>(() => _service.SignDataAsync(Encoding.UTF8.GetBytes("reçete"), device, "0000", null));
+
+            string written = Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)start).ToArray());
+            Assert.Contains("yeni session açılıyor", written);
+            Assert.DoesNotContain("Session recovery", written);
         }
 
         [Fact]
@@ -132,6 +149,43 @@ namespace Program.Tests
                     Assert.Equal("<recete>1</recete>", Encoding.UTF8.GetString((byte[])cms.SignedContent.GetContent()));
                 }
             }
+        }
+
+        [Fact]
+        public async Task DetectionKeepsTheTokenWhenAnotherProviderFails()
+        {
+            var manager = new SignerProviderManager(new ISignerProvider[] { new FailingProvider(), new Pkcs11SignerProvider(new CertificateService()) });
+
+            var devices = await manager.DetectAllAsync();
+
+            Assert.Contains(devices, d => d.Name == "TEST KART" && d.HasCertificate);
+        }
+
+        /// <summary>A provider whose detection fails after it has started, as a driver error does.</summary>
+        private class FailingProvider : ISignerProvider
+        {
+            public string ProviderName => "Failing";
+            public bool IsAvailable() => true;
+            public async Task<List<DeviceInfo>> DetectDevicesAsync()
+            {
+                await Task.Yield();
+                throw new InvalidOperationException("sürücü hatası");
+            }
+            public Task<bool> VerifyPinAsync(DeviceInfo device, string pin) => throw new NotSupportedException();
+            public Task<byte[]> SignAsync(byte[] data, DeviceInfo device, string pin, string hashAlg) => throw new NotSupportedException();
+            public X509Certificate2 LoadCertificate(DeviceInfo deviceInfo) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public async Task CadesSignsWithAPkcs12FileOpenedByItsPin()
+        {
+            var device = new DeviceInfo { Name = "PFX", Type = "PKCS#12", Certificate = new CertificateInfo { RawData = TestCertificates.CreatePkcs12("CN=AHMET YILMAZ, C=TR", SoftHsmToken.Pin) } };
+
+            byte[] signed = await _service.SignCAdESAsync(Encoding.UTF8.GetBytes("<recete>1</recete>"), device, SoftHsmToken.Pin, null);
+
+            var cms = new CmsSignedData(signed);
+            var signer = cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            Assert.True(signer.Verify(cms.GetCertificates("Collection").GetMatches(signer.SignerID).Cast<Org.BouncyCastle.X509.X509Certificate>().Single()));
         }
 
         [Theory]

@@ -53,13 +53,13 @@ public class SignerProviderManager
         }
 
         // Запускаем поиск параллельно для всех провайдеров
-        var tasks = availableProviders.Select(p => 
+        var tasks = availableProviders.Select(async p => 
         {
-            // Only exceptions thrown synchronously before the task is returned are caught; a task
-            // that faults later makes WhenAll throw and the whole detection fails.
+            // The detection is awaited here, so a provider whose task faults later gives an empty
+            // list like one that throws at once, and the other providers' devices are kept.
             try
             {
-                return p.DetectDevicesAsync();
+                return await p.DetectDevicesAsync();
             }
             catch (Exception ex)
             {
@@ -67,7 +67,7 @@ public class SignerProviderManager
                 {
                     _logger.LogError(ex, "Error detecting devices from provider {Provider}", p.ProviderName);
                 }
-                return Task.FromResult(new List<DeviceInfo>());
+                return new List<DeviceInfo>();
             }
         });
 

@@ -232,7 +232,8 @@ namespace Quadatro.SignerLibrary.Helper
                                 }
 
                                 // 2. Eğer halen bulunamadıysa Ana Program Files kök dizininde ara
-                                if (!paths.Any(p => p.IndexOf(dllName, StringComparison.OrdinalIgnoreCase) >= 0)) 
+                                // (the fixed list names every DLL, so only paths on disk count)
+                                if (!paths.Any(p => p.IndexOf(dllName, StringComparison.OrdinalIgnoreCase) >= 0 && File.Exists(p))) 
                                 {
                                     try 
                                     {

@@ -100,7 +100,7 @@ namespace Quadatro.SignerLibrary.Providers
 
         /// <summary>
         /// The pin argument is not used here. The result depends only on whether the certificate is
-        /// found and whether its private key is exposed as an RSACryptoServiceProvider.
+        /// found and whether its RSA private key, from a CSP or a CNG provider, can be opened.
         /// </summary>
         public Task<bool> VerifyPinAsync(DeviceInfo device, string pin)
         {
@@ -123,9 +123,8 @@ namespace Quadatro.SignerLibrary.Providers
 
                     // CNG'de PIN doğrulaması imza sırasında yapılır
                     // Burada sadece sertifikanın erişilebilir olduğunu kontrol ediyoruz
-                    var rsaProvider = cert.PrivateKey as RSACryptoServiceProvider;
-                    // Keys that are not exposed as RSACryptoServiceProvider, such as non-RSA keys,
-                    // make this null, and the method then reports false.
+                    var rsaProvider = cert.GetRSAPrivateKey();
+                    // Non-RSA keys make this null, and the method then reports false.
                     if (rsaProvider != null)
                     {
                         // Private key erişilebilir, PIN doğrulaması imza sırasında yapılacak
@@ -173,7 +172,7 @@ namespace Quadatro.SignerLibrary.Providers
 
                 // Hash hesapla
                 byte[] hash;
-                string hashOid;
+                HashAlgorithmName hashName;
                 // The comparison is exact and case-sensitive. Any other value, including null or
                 // "sha-384", falls through to SHA-256.
                 if (hashAlg == "SHA-384") 
@@ -182,7 +181,7 @@ namespace Quadatro.SignerLibrary.Providers
                     {
                         hash = sha384.ComputeHash(data);
                     }
-                    hashOid = "2.16.840.1.101.3.4.2.2"; // SHA-384
+                    hashName = HashAlgorithmName.SHA384;
                 }
                 else if (hashAlg == "SHA-512") 
                 {
@@ -190,7 +189,7 @@ namespace Quadatro.SignerLibrary.Providers
                     {
                         hash = sha512.ComputeHash(data);
                     }
-                    hashOid = "2.16.840.1.101.3.4.2.3"; // SHA-512
+                    hashName = HashAlgorithmName.SHA512;
                 }
                 else 
                 {
@@ -198,17 +197,17 @@ namespace Quadatro.SignerLibrary.Providers
                     {
                         hash = sha256.ComputeHash(data);
                     }
-                    hashOid = "2.16.840.1.101.3.4.2.1"; // SHA-256
+                    hashName = HashAlgorithmName.SHA256;
                 }
                 
-                // Signing needs an RSACryptoServiceProvider key. The pin argument is not passed to
-                // the key here.
-                var rsa256 = cert.PrivateKey as RSACryptoServiceProvider;
+                // Signing needs the certificate's RSA key, held by a CSP or a CNG key storage
+                // provider. The pin argument is not passed to the key here.
+                var rsa256 = cert.GetRSAPrivateKey();
                 if (rsa256 == null)
                     throw new Exception("RSA private key bulunamadı");
-                // SignHash receives the already computed digest together with its OID, so the
-                // digest and the OID must always come from the same branch above.
-                byte[] sign256 = rsa256.SignHash(hash, hashOid);
+                // SignHash receives the already computed digest together with its algorithm, so
+                // the digest and the algorithm must always come from the same branch above.
+                byte[] sign256 = rsa256.SignHash(hash, hashName, RSASignaturePadding.Pkcs1);
                 return Task.FromResult(sign256);
             }
             finally

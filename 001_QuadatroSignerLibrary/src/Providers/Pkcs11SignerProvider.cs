@@ -124,18 +124,28 @@ namespace Quadatro.SignerLibrary.Providers
                 }
 
                 var session = slot.OpenSession(SessionType.ReadWrite);
-                // A wrong PIN throws from Login; the opened session is then not cached and not
-                // closed here, and the fields keep the reset values from DisposeSessionInternal.
+                // A wrong PIN throws from Login; the session and library are not cached yet, so
+                // they are closed here, and the fields keep the reset values from
+                // DisposeSessionInternal.
                 try
                 {
-                    session.Login(CKU.CKU_USER, pin);
+                    try
+                    {
+                        session.Login(CKU.CKU_USER, pin);
+                    }
+                    catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                    {
+                        // The token's login belongs to the whole process, so another provider
+                        // instance may hold it; logging out and in again still checks this PIN.
+                        session.Logout();
+                        session.Login(CKU.CKU_USER, pin);
+                    }
                 }
-                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                catch
                 {
-                    // The token's login belongs to the whole process, so another provider
-                    // instance may hold it; logging out and in again still checks this PIN.
-                    session.Logout();
-                    session.Login(CKU.CKU_USER, pin);
+                    session.Dispose();
+                    library.Dispose();
+                    throw;
                 }
 
                 // Cache'e kaydet
@@ -410,15 +420,16 @@ namespace Quadatro.SignerLibrary.Providers
 
                 return Task.FromResult(signature);
             }
-            catch (Pkcs11Exception ex)
+            catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
             {
                 // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED, CKR_SESSION_HANDLE_INVALID gibi hatalarda recovery dene
                 LogToFile($"SignAsync PKCS#11 hatası, session recovery deneniyor: {ex.Message}");
 
                 try
                 {
-                    // Only Pkcs11Exception triggers one retry on a new session with a forced key
-                    // lookup; other exceptions and a second failure are rethrown.
+                    // Only a Pkcs11Exception other than a wrong PIN triggers one retry on a new
+                    // session with a forced key lookup, so a wrong PIN is tried on the token once;
+                    // other exceptions and a second failure are rethrown.
                     var session = RecoverSession(device.Library, device.Slot, pin);
                     var privateKeyHandle = FindPrivateKey(session, device, forceRefresh: true);
                     var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
@@ -483,11 +494,11 @@ namespace Quadatro.SignerLibrary.Providers
                 // Cache'lenmiş session kullan (RecoverSession kendi içinde açabilir, çift açma yok)
                 var session = GetOrCreateSession(device.Library, device.Slot, pin);
 
-                // A Pkcs11Exception from this attempt, including a wrong-PIN Login, leads to
+                // A Pkcs11Exception from this attempt, other than a wrong-PIN Login, leads to
                 // exactly one retry through RecoverSession.
                 return SignWithECCInternal(session, data, device);
             }
-            catch (Pkcs11Exception ex)
+            catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
             {
                 // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED gibi hatalarda recovery dene
                 LogToFile($"SignWithECC PKCS#11 hatası, session recovery deneniyor: {ex.Message}");

@@ -156,14 +156,14 @@ namespace Quadatro.SignerLibrary.Services
             else
             {
                 // PKCS#12 ile imzalama
-                RSACryptoServiceProvider rsa = cert.PrivateKey as RSACryptoServiceProvider;
+                // The RSA key may be held by a CSP or by a CNG key storage provider.
+                RSA rsa = cert.GetRSAPrivateKey();
                 if (rsa == null)
                     throw new CryptographicException("RSA private key alınamadı");
 
-                // SignHash takes the digest OID and builds the PKCS#1 DigestInfo itself, so the
-                // hash is not wrapped here as it is for PKCS#11.
-                string hashOid = useSha384 ? "2.16.840.1.101.3.4.2.2" : "2.16.840.1.101.3.4.2.1";
-                return rsa.SignHash(hash, hashOid);
+                // SignHash takes the digest algorithm and builds the PKCS#1 DigestInfo itself, so
+                // the hash is not wrapped here as it is for PKCS#11.
+                return rsa.SignHash(hash, useSha384 ? HashAlgorithmName.SHA384 : HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
         }
 
@@ -447,8 +447,8 @@ namespace Quadatro.SignerLibrary.Services
             else if (deviceInfo.Certificate != null && deviceInfo.Certificate.RawData != null)
             {
                 // Other device types rely on the certificate already read into DeviceInfo; absent
-                // raw data yields null.
-                return Task.FromResult(new X509Certificate2(deviceInfo.Certificate.RawData));
+                // raw data yields null. A PKCS#12 file opens with the PIN and brings its private key.
+                return Task.FromResult(new X509Certificate2(deviceInfo.Certificate.RawData, pin));
             }
             return Task.FromResult<X509Certificate2>(null);
         }

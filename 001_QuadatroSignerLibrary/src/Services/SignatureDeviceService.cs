@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Security;
 using Quadatro.SignerLibrary.Models;
 
 namespace Quadatro.SignerLibrary.Services
@@ -149,9 +154,20 @@ namespace Quadatro.SignerLibrary.Services
             {
                 _logger.LogWarning("RAW imzalama sadece PKCS#11 için destekleniyor, normal imzalama yapılacak");
             }
-            // Other types re-enter SignDataAsync with "SHA-256", so the DigestInfo bytes are
-            // treated as the data to sign rather than as a precomputed hash. Passing "SHA-256"
-            // instead of "RAW" is what keeps this from recursing.
+            // PC/SC and CNG keys sign the hash that the DigestInfo carries, with its algorithm, so
+            // the key builds the same DigestInfo again and the signature matches the document.
+            var info = DigestInfo.GetInstance(Asn1Sequence.GetInstance(digestInfo));
+            if (deviceInfo.Type == "PCSC")
+            {
+                return await _smartCardSigner.SignHashAsync(info.GetDigest(), deviceInfo, pin);
+            }
+            if (deviceInfo.Type == "WindowsCNG")
+            {
+                var hashName = new HashAlgorithmName(DigestUtilities.GetAlgorithmName(info.AlgorithmID.Algorithm).Replace("-", ""));
+                return _cngProvider.LoadCertificate(deviceInfo).GetRSAPrivateKey().SignHash(info.GetDigest(), hashName, RSASignaturePadding.Pkcs1);
+            }
+            // Any other type is refused by SignDataAsync; passing "SHA-256" instead of "RAW" is
+            // what keeps this from recursing.
             return await SignDataAsync(digestInfo, deviceInfo, pin, "SHA-256");
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -82,6 +83,7 @@ namespace Quadatro.SignerLibrary.Services
                         {
                             throw new Exception("RSA private key alınamadı");
                         }
+                        rsa = WithPin(rsa, pin);
 
                         // Hash imzalama
                         var hashOid = "2.16.840.1.101.3.4.2.1"; // SHA256 OID
@@ -210,6 +212,7 @@ namespace Quadatro.SignerLibrary.Services
                         {
                             throw new Exception("RSA private key alınamadı");
                         }
+                        rsa = WithPin(rsa, pin);
 
                         // Hash imzalama
                         var signature = rsa.SignHash(hash, hashOid);
@@ -234,6 +237,26 @@ namespace Quadatro.SignerLibrary.Services
                     }
                     throw;
                 }
+            });
+        }
+
+        /// <summary>
+        /// Opens the same key container again with the caller's PIN as its key password, so the
+        /// card is unlocked with that PIN instead of asking for one.
+        /// </summary>
+        private static RSACryptoServiceProvider WithPin(RSACryptoServiceProvider rsa, string pin)
+        {
+            var container = rsa.CspKeyContainerInfo;
+            var password = new SecureString();
+            foreach (char c in pin)
+            {
+                password.AppendChar(c);
+            }
+            return new RSACryptoServiceProvider(new CspParameters(container.ProviderType, container.ProviderName, container.KeyContainerName)
+            {
+                KeyNumber = (int)container.KeyNumber,
+                KeyPassword = password,
+                Flags = CspProviderFlags.UseExistingKey
             });
         }
     }

@@ -428,25 +428,19 @@ namespace Quadatro.SignerLibrary.Services
                 byte[] rawSignature = await _deviceService.SignDataAsync(dataToSign, deviceInfo, pin, pkcs11Mechanism);
                 Console.WriteLine("PKCS#11 RAW imza boyutu: {0} byte", rawSignature.Length);
                 
-                if (isECC)
-                {
-                    // RAW ECDSA çıktısını DER formatına çevir
-                    byte[] derSignature = ConvertEccRawToDer(rawSignature);
-                    Console.WriteLine("ECC DER imza boyutu: {0} byte", derSignature.Length);
-                    return derSignature;
-                }
-                
+                // XML imzasında ECDSA değeri ham r || s olarak yazılır, DER'e çevrilmez; RSA
+                // imzası da olduğu gibi döner.
                 return rawSignature;
             }
             else
             {
                 // Windows sertifika deposu (RSA kullanılır, ECC zaten üstteki if bloğuyla engellendi)
-                var rsa = cert.PrivateKey as RSACryptoServiceProvider;
+                // The RSA key may be held by a CSP or by a CNG key storage provider.
+                var rsa = cert.GetRSAPrivateKey();
                 if (rsa == null)
                     throw new CryptographicException("RSA private key alınamadı");
 
-                string hashOid = useSha384 ? "2.16.840.1.101.3.4.2.2" : "2.16.840.1.101.3.4.2.1";
-                return rsa.SignHash(hash, hashOid);
+                return rsa.SignHash(hash, useSha384 ? HashAlgorithmName.SHA384 : HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
         }
 
@@ -612,9 +606,9 @@ namespace Quadatro.SignerLibrary.Services
             }
             else if (deviceInfo.Certificate != null && deviceInfo.Certificate.RawData != null)
             {
-                // Other device types carry the certificate in raw DER form; with none present,
-                // null is returned and the caller throws.
-                return Task.FromResult(new X509Certificate2(deviceInfo.Certificate.RawData));
+                // Other device types carry the certificate in raw DER form, or a PKCS#12 file that
+                // opens with the PIN; with none present, null is returned and the caller throws.
+                return Task.FromResult(new X509Certificate2(deviceInfo.Certificate.RawData, pin));
             }
             return Task.FromResult<X509Certificate2>(null);
         }
