@@ -132,23 +132,56 @@ namespace Program.Tests
         }
 
         [Theory]
-        [InlineData("ASiC-S", "META-INF/signature.p7s")]
-        [InlineData("ASiC-E", "META-INF/document.bin.p7s")]
-        public async Task AsicContainerHoldsTheFileItsSignatureAndManifest(string format, string signatureEntry)
+        [InlineData("ASiC-S", "META-INF/signature.p7s", "application/vnd.etsi.asic-s+zip")]
+        [InlineData("ASiC-E", "META-INF/document.bin.p7s", "application/vnd.etsi.asic-e+zip")]
+        public async Task AsicContainerHoldsTheFileItsSignatureAndManifest(string format, string signatureEntry, string mimeType)
         {
             var response = await SignFileAsync("<recete>1</recete>", format);
 
             Assert.True(response.Success, response.ErrorMessage);
             using (var zip = new ZipArchive(new MemoryStream(response.SignedData)))
             {
-                Assert.Equal(new[] { "document.bin", signatureEntry, "META-INF/manifest.xml" }, zip.Entries.Select(e => e.FullName));
+                Assert.Equal(new[] { "mimetype", "document.bin", signatureEntry, "META-INF/manifest.xml" }, zip.Entries.Select(e => e.FullName));
+                Assert.Equal(zip.Entries[0].Length, zip.Entries[0].CompressedLength); // stored
+                Assert.Equal(mimeType, new StreamReader(zip.Entries[0].Open()).ReadToEnd());
                 using (var p7s = new MemoryStream())
                 {
                     zip.GetEntry(signatureEntry).Open().CopyTo(p7s);
                     var cms = new CmsSignedData(p7s.ToArray());
                     Assert.Equal("<recete>1</recete>", Encoding.UTF8.GetString((byte[])cms.SignedContent.GetContent()));
                 }
+                Assert.Equal(new[] { signatureEntry, "document.bin" }, ManifestUris(zip));
             }
+        }
+
+        [Fact]
+        public async Task AsicESignsEachFileUnderItsOwnReferenceAndAsicSTakesOneFile()
+        {
+            var device = await TokenAsync();
+            var files = new List<FileToSign>
+            {
+                new FileToSign { Name = "Rapor & Ek.xml", Content = Encoding.UTF8.GetBytes("<rapor/>") },
+                new FileToSign { Name = "recete.xml", Content = Encoding.UTF8.GetBytes("<recete/>") },
+                new FileToSign { Name = "bos.txt" }
+            };
+
+            byte[] container = await _service.SignASiCAsync(files, device, SoftHsmToken.Pin, new SignRequest { SignatureFormat = "ASiC-E" });
+
+            using (var zip = new ZipArchive(new MemoryStream(container)))
+            {
+                Assert.Equal(new[] { "META-INF/Rapor & Ek.xml.p7s", "Rapor & Ek.xml", "META-INF/recete.xml.p7s", "recete.xml" }, ManifestUris(zip));
+                Assert.All(ManifestUris(zip), uri => Assert.NotNull(zip.GetEntry(uri)));
+            }
+            await Assert.ThrowsAsync<NotSupportedException>(() =>
+                _service.SignASiCAsync(files, device, SoftHsmToken.Pin, new SignRequest { SignatureFormat = "ASiC-S" }));
+        }
+
+        /// <summary>The signature and data object URIs of the container's manifest, in order.</summary>
+        private static string[] ManifestUris(ZipArchive zip)
+        {
+            var manifest = new XmlDocument();
+            manifest.Load(zip.GetEntry("META-INF/manifest.xml").Open());
+            return manifest.SelectNodes("//@URI").Cast<XmlAttribute>().Select(a => a.Value).ToArray();
         }
 
         [Fact]

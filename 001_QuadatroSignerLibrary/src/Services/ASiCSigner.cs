@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Security;
 using System.Threading.Tasks;
 using Quadatro.SignerLibrary.Models;
 
@@ -79,10 +81,15 @@ namespace Quadatro.SignerLibrary.Services
                 // ASiC container oluştur (ZIP formatında)
                 using (var zipStream = new MemoryStream())
                 {
+                    // The mimetype entry must come first and stored uncompressed, which ZipArchive
+                    // cannot write; the container starts as an archive holding only that entry,
+                    // and the archive below is opened over it to add the rest after it.
+                    WriteMimetypeArchive(zipStream, request.SignatureFormat == "ASiC-E" ? "application/vnd.etsi.asic-e+zip" : "application/vnd.etsi.asic-s+zip");
+
                     // leaveOpen is true so zipStream survives disposing the archive; the archive
                     // must be disposed before ToArray, or the central directory is not yet written
                     // and the bytes are not a valid ZIP.
-                    using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Create, true))
+                    using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Update, true))
                     {
                         // Dosyaları container'a ekle
                         _logger?.LogInformation("Dosyalar container'a ekleniyor...");
@@ -109,6 +116,13 @@ namespace Quadatro.SignerLibrary.Services
                                 entryStream.Write(file.Content, 0, file.Content.Length);
                             }
                             _logger?.LogInformation("Dosya eklendi: {FileName}, Boyut={Size} bytes", file.Name, file.Content.Length);
+                        }
+
+                        // ASiC-S holds one data object under one signature; several files go into
+                        // ASiC-E, where each file has a signature of its own.
+                        if (request.SignatureFormat == "ASiC-S" && files.Count(f => f.Content != null && f.Content.Length > 0) > 1)
+                        {
+                            throw new NotSupportedException("ASiC-S tek dosya içerir; birden fazla dosya için ASiC-E kullanın");
                         }
 
                         // İmza oluştur (CAdES formatında)
@@ -162,10 +176,10 @@ namespace Quadatro.SignerLibrary.Services
 
                         // Manifest dosyası ekle (ASiC-S ve ASiC-E için)
                         _logger?.LogInformation("Manifest dosyası oluşturuluyor...");
-                        // The manifest lists every named file, including empty ones skipped above,
-                        // and always points at META-INF/signature.p7s, even for ASiC-E where
-                        // signatures are named per file.
-                        var manifest = CreateManifest(files);
+                        // The manifest lists the files placed in the container under the signature
+                        // that covers them: META-INF/signature.p7s for ASiC-S, each file's own
+                        // META-INF/<name>.p7s for ASiC-E.
+                        var manifest = CreateManifest(files, request.SignatureFormat);
                         var manifestEntry = zip.CreateEntry("META-INF/manifest.xml");
                         using (var manifestStream = manifestEntry.Open())
                         {
@@ -209,8 +223,8 @@ namespace Quadatro.SignerLibrary.Services
             // Tüm dosyaları birleştir (verilen dosyaların tamamı için tek imza)
             using (var combinedStream = new MemoryStream())
             {
-                // Contents are joined back to back with no separator or length, so for example
-                // files "AB"+"C" and "A"+"BC" yield the same signed bytes "ABC".
+                // Contents are joined back to back with no separator or length, so ASiC-S, whose
+                // container keeps this one signature, takes a single file.
                 foreach (var file in files)
                 {
                     // If every file is empty the combined content is zero bytes and that empty
@@ -246,36 +260,108 @@ namespace Quadatro.SignerLibrary.Services
         /// <summary>
         /// Manifest XML dosyası oluştur (ASiC standard)
         /// </summary>
-        private string CreateManifest(List<FileToSign> files)
+        private string CreateManifest(List<FileToSign> files, string signatureFormat)
         {
             var manifest = new System.Text.StringBuilder();
             manifest.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             manifest.AppendLine("<asic:ASiCManifest xmlns:asic=\"http://uri.etsi.org/02918/v1.2.1#\" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">");
-            manifest.AppendLine("  <asic:SigReference URI=\"META-INF/signature.p7s\" MimeType=\"application/pkcs7-signature\">");
-            manifest.AppendLine("    <asic:DataObjectReference>");
 
-            foreach (var file in files)
+            // Only the files placed in the container, by the same skip rules, are listed.
+            var stored = files.Where(f => !string.IsNullOrEmpty(f.Name) && f.Content != null && f.Content.Length > 0).ToList();
+            var signatures = signatureFormat == "ASiC-E"
+                ? stored.Select(f => new KeyValuePair<string, List<FileToSign>>($"META-INF/{f.Name}.p7s", new List<FileToSign> { f }))
+                : new[] { new KeyValuePair<string, List<FileToSign>>("META-INF/signature.p7s", stored) };
+
+            foreach (var signature in signatures)
             {
-                if (string.IsNullOrEmpty(file.Name))
+                manifest.AppendLine($"  <asic:SigReference URI=\"{SecurityElement.Escape(signature.Key)}\" MimeType=\"application/pkcs7-signature\">");
+                manifest.AppendLine("    <asic:DataObjectReference>");
+
+                foreach (var file in signature.Value)
                 {
-                    continue;
+                    // The constructor defaults MimeType to application/octet-stream, so the
+                    // extension lookup runs only when a caller sets it to null or empty.
+                    var mimeType = !string.IsNullOrEmpty(file.MimeType) 
+                        ? file.MimeType 
+                        : GetMimeType(file.Name);
+                    // Name and MIME type are escaped, so a quote, ampersand or angle bracket in
+                    // either stays text.
+                    manifest.AppendLine($"      <asic:DataObjectReference URI=\"{SecurityElement.Escape(file.Name)}\" MimeType=\"{SecurityElement.Escape(mimeType)}\"/>");
                 }
 
-                // The constructor defaults MimeType to application/octet-stream, so the extension
-                // lookup runs only when a caller sets it to null or empty.
-                var mimeType = !string.IsNullOrEmpty(file.MimeType) 
-                    ? file.MimeType 
-                    : GetMimeType(file.Name);
-                // Name and MIME type are inserted without XML escaping, so a quote, ampersand or
-                // angle bracket in either yields malformed XML.
-                manifest.AppendLine($"      <asic:DataObjectReference URI=\"{file.Name}\" MimeType=\"{mimeType}\"/>");
+                manifest.AppendLine("    </asic:DataObjectReference>");
+                manifest.AppendLine("  </asic:SigReference>");
             }
-
-            manifest.AppendLine("    </asic:DataObjectReference>");
-            manifest.AppendLine("  </asic:SigReference>");
             manifest.AppendLine("</asic:ASiCManifest>");
 
             return manifest.ToString();
+        }
+
+        /// <summary>
+        /// Writes a ZIP archive that holds only the "mimetype" entry, stored (method 0) with no
+        /// extra field, as ASiC requires of a container's first entry.
+        /// </summary>
+        private static void WriteMimetypeArchive(Stream stream, string mimeType)
+        {
+            byte[] name = System.Text.Encoding.ASCII.GetBytes("mimetype");
+            byte[] data = System.Text.Encoding.ASCII.GetBytes(mimeType);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            crc = ~crc;
+
+            var writer = new BinaryWriter(stream);
+            // Local file header
+            writer.Write(0x04034b50u);            // signature
+            writer.Write((ushort)10);             // version needed: 1.0
+            writer.Write((ushort)0);              // flags
+            writer.Write((ushort)0);              // method: stored
+            writer.Write((ushort)0);              // time 00:00
+            writer.Write((ushort)0x21);           // date 1980-01-01
+            writer.Write(crc);
+            writer.Write(data.Length);            // compressed size
+            writer.Write(data.Length);            // uncompressed size
+            writer.Write((ushort)name.Length);
+            writer.Write((ushort)0);              // extra field length
+            writer.Write(name);
+            writer.Write(data);
+
+            // Central directory header of the same entry
+            long directoryStart = stream.Position;
+            writer.Write(0x02014b50u);            // signature
+            writer.Write((ushort)10);             // version made by
+            writer.Write((ushort)10);             // version needed
+            writer.Write((ushort)0);              // flags
+            writer.Write((ushort)0);              // method: stored
+            writer.Write((ushort)0);              // time
+            writer.Write((ushort)0x21);           // date
+            writer.Write(crc);
+            writer.Write(data.Length);            // compressed size
+            writer.Write(data.Length);            // uncompressed size
+            writer.Write((ushort)name.Length);
+            writer.Write((ushort)0);              // extra field length
+            writer.Write((ushort)0);              // comment length
+            writer.Write((ushort)0);              // disk number
+            writer.Write((ushort)0);              // internal attributes
+            writer.Write(0u);                     // external attributes
+            writer.Write(0u);                     // local header offset
+            writer.Write(name);
+
+            // End of central directory
+            long directoryEnd = stream.Position;
+            writer.Write(0x06054b50u);            // signature
+            writer.Write((ushort)0);              // this disk
+            writer.Write((ushort)0);              // directory's disk
+            writer.Write((ushort)1);              // entries on this disk
+            writer.Write((ushort)1);              // entries in all
+            writer.Write((uint)(directoryEnd - directoryStart));
+            writer.Write((uint)directoryStart);
+            writer.Write((ushort)0);              // comment length
+            writer.Flush();
         }
 
         /// <summary>
