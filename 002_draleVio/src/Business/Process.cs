@@ -1356,7 +1356,7 @@ namespace draleVio.Business
 
         /// <summary>
         /// Builds a one-diagnosis ImzaliEreceteTaniBilgisi from lines 4 to 7, has it signed, and
-        /// sends it through imzaliEreceteGiris. The request needs at least eight lines.
+        /// sends it through imzaliEreceteTaniEkle. The request needs at least eight lines.
         /// </summary>
         public void ImzaliEReceteTaniEkle(string file)
         {
@@ -1389,12 +1389,13 @@ namespace draleVio.Business
             string xml = "";
             using (System.IO.StringWriter sw = new System.IO.StringWriter())
             {
-                // An XmlWriter over a StringWriter writes a declaration with UTF-16 encoding. The
-                // file written below, however, is saved by File.WriteAllText in UTF-8.
-                using (System.Xml.XmlWriter xw = System.Xml.XmlWriter.Create(sw))
+                // An XmlWriter over a StringWriter would declare UTF-16; the file written below is
+                // saved by File.WriteAllText in UTF-8, so the declaration written here says UTF-8.
+                using (System.Xml.XmlWriter xw = System.Xml.XmlWriter.Create(sw, new System.Xml.XmlWriterSettings { OmitXmlDeclaration = true }))
                 {
                     xmlSerialize.Serialize(xw, imzaliEreceteTaniBilgisi);
-                    xml = sw.ToString();
+                    xw.Flush();
+                    xml = @"<?xml version=""1.0"" encoding=""UTF-8""?>" + sw.ToString();
                 }
             }
 
@@ -1409,15 +1410,15 @@ namespace draleVio.Business
 
             if (frmImzala.IslemYap() == System.Windows.Forms.DialogResult.OK)
             {
-                var _response = servisRecete.imzaliEreceteGiris(new draleVio.ERecete.ReceteServis.imzaliEreceteGirisIstekDVO
+                var _response = servisRecete.imzaliEreceteTaniEkle(new draleVio.ERecete.ReceteServis.imzaliEreceteTaniEkleIstekDVO
                 {
                     tesisKodu = Convert.ToInt32(tesisKodu),
-                    doktorTcKimlikNo = Convert.ToInt64(kullaniciAdi),
+                    doktorTcKimlikNo = Convert.ToInt64(drTck),
                     surumNumarasi = 1,
-                    imzaliErecete = System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(frmImzala.SignResult.msj))
+                    imzaliEreceteTaniEkle = System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(frmImzala.SignResult.msj))
                 });
 
-                this.ProcessResponse<draleVio.ERecete.ReceteServis.imzaliEreceteGirisCevapDVO>(file, _response);
+                this.ProcessResponse<draleVio.ERecete.ReceteServis.imzaliEreceteTaniEkleCevapDVO>(file, _response);
             }
             else
             {

@@ -55,6 +55,11 @@ namespace draleVio.ERecete.ReceteServis
         [XmlSerializerFormat(SupportFaults = true)]
         [return: MessageParameter(Name = "return")]
         imzaliEreceteGirisCevapDVO imzaliEreceteGiris(imzaliEreceteGirisIstekDVO arg0);
+
+        [OperationContract(Action = "", ReplyAction = "*")]
+        [XmlSerializerFormat(SupportFaults = true)]
+        [return: MessageParameter(Name = "return")]
+        imzaliEreceteTaniEkleCevapDVO imzaliEreceteTaniEkle(imzaliEreceteTaniEkleIstekDVO arg0);
     }
 
     public partial class SaglikTesisiReceteIslemleriClient : ClientBase<SaglikTesisiReceteIslemleri>, SaglikTesisiReceteIslemleri
@@ -80,6 +85,8 @@ namespace draleVio.ERecete.ReceteServis
         public ereceteTaniEkleCevapDVO ereceteTaniEkle(ereceteTaniEkleIstekDVO arg0) => Channel.ereceteTaniEkle(arg0);
 
         public imzaliEreceteGirisCevapDVO imzaliEreceteGiris(imzaliEreceteGirisIstekDVO arg0) => Channel.imzaliEreceteGiris(arg0);
+
+        public imzaliEreceteTaniEkleCevapDVO imzaliEreceteTaniEkle(imzaliEreceteTaniEkleIstekDVO arg0) => Channel.imzaliEreceteTaniEkle(arg0);
     }
 
     public class ereceteDVO
@@ -262,6 +269,20 @@ namespace draleVio.ERecete.ReceteServis
     }
 
     public class imzaliEreceteGirisCevapDVO
+    {
+        public string sonucKodu { get; set; }
+        public string sonucMesaji { get; set; }
+    }
+
+    public class imzaliEreceteTaniEkleIstekDVO
+    {
+        public int tesisKodu { get; set; }
+        public long doktorTcKimlikNo { get; set; }
+        public int surumNumarasi { get; set; }
+        public byte[] imzaliEreceteTaniEkle { get; set; }
+    }
+
+    public class imzaliEreceteTaniEkleCevapDVO
     {
         public string sonucKodu { get; set; }
         public string sonucMesaji { get; set; }
