@@ -50,6 +50,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ASourceWithoutTheLowerCaseXmlExtensionIsKeptBesideItsSignature()
+        {
+            string path = Path.Combine(_folder, "RECETE.XML");
+            const string recete = "<ereceteBilgisi><ereceteNo>1A2B</ereceteNo></ereceteBilgisi>";
+            File.WriteAllText(path, recete);
+
+            IslemSonuc sonuc = new SignHelper().Sign(path, SoftHsmToken.Pin, SmartCardManager.getInstance());
+
+            Assert.True(sonuc.sonuc, sonuc.msj);
+            Assert.Equal(Path.Combine(_folder, "RECETE.xml.xsig"), Path.GetFullPath(sonuc.msj));
+            Assert.Equal(recete, File.ReadAllText(path));
+        }
+
+        [Fact]
         public void AWrongPinIsReportedAndNothingIsSigned()
         {
             IslemSonuc sonuc = Sign("0000");

@@ -231,6 +231,7 @@ namespace SignLib
         {
             IslemSonuc sonuc = new IslemSonuc();
             string filePath = null;
+            string xmlName = null;
             string debugLogPath = null;
 
             try
@@ -260,9 +261,10 @@ namespace SignLib
                 signature.SigningTime = new DateTime?(DateTime.Now);
 
                 var content = System.IO.File.ReadAllBytes(sourceFilePath);
-                //temp xml file create
-                filePath = fileDirectory + "\\" + fileInfo.Name.Replace(".xml", ".tmp");
-                string xmlName = filePath;
+                //temp xml file create (NAME.tmp whatever the source's extension, so the signed
+                //NAME.xml.xsig never takes the source's own path)
+                filePath = fileDirectory + "\\" + Path.GetFileNameWithoutExtension(fileInfo.Name) + ".tmp";
+                xmlName = filePath;
 
                 File.WriteAllBytes(filePath, content);
                 signature.addDocument(filePath, null, true);
@@ -378,9 +380,10 @@ namespace SignLib
                 filePath = filePath.Replace(".tmp", ".xml.xsig");
 
                 //save signed xml file
-                FileStream fileStream = new FileStream(filePath, FileMode.Create);
-                signature.write(fileStream);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
+                {
+                    signature.write(fileStream);
+                }
                 
                 File.AppendAllText(debugLogPath, $"Signed file saved: {filePath}\n");
                 File.AppendAllText(debugLogPath, "=== PROJECT 4 XMLSIGNATURE SUCCESS ===\n");
@@ -451,6 +454,14 @@ namespace SignLib
                 }
                 sonuc.sonuc = false;
                 return sonuc;
+            }
+            finally
+            {
+                // The temporary copy goes after every run; a source that is itself NAME.tmp stays.
+                if (xmlName != null && !string.Equals(Path.GetFullPath(xmlName), Path.GetFullPath(sourceFilePath), StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(xmlName);
+                }
             }
         }
 
