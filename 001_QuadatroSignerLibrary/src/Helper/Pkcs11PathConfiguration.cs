@@ -182,12 +182,12 @@ namespace Quadatro.SignerLibrary.Helper
                 // Dinamik Tarama: Sık bilinen PKCS11 klasörlerini ve üreticilerinin genel klasör isimlerini tara
                 try
                 {
-                    // In a 64-bit process the second folder is Program Files (x86), so the scan
-                    // can add 32-bit DLLs after the filter above has already run.
+                    // A 64-bit process skips Program Files (x86), as the filter above does, so the
+                    // scan adds no 32-bit DLLs.
                     var searchFolders = new[] 
                     {
                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
+                        Environment.Is64BitProcess ? string.Empty : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
                     };
 
                     foreach (var baseFolder in searchFolders)

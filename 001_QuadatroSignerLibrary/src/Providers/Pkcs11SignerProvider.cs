@@ -403,45 +403,50 @@ namespace Quadatro.SignerLibrary.Providers
 
         public Task<byte[]> SignAsync(byte[] data, DeviceInfo device, string pin, string hashAlg)
         {
-            try
+            // The cached session is shared, so one thread at a time takes it from login to
+            // signature; another can neither sign on it at once nor dispose it meanwhile.
+            lock (_sessionLock)
             {
-                // hashAlg is not used; data is signed as given with CKM_RSA_PKCS, so the caller
-                // must pass data already prepared for that mechanism, such as an encoded
-                // DigestInfo.
-                var session = GetOrCreateSession(device.Library, device.Slot, pin);
-                var privateKeyHandle = FindPrivateKey(session, device);
-
-                // Varsayılan RSA mekanizması - DigestInfo'lu veri için
-                // NOT: Kütüphane zaten DigestInfo encoding yapıyor!
-                // KamuSM'nin PKCS#11'de SHA384_RSA_PKCS mekanizması yok,
-                // bu yüzden varsayılan CKM_RSA_PKCS kullanıyoruz
-                var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
-                byte[] signature = session.Sign(mechanism, privateKeyHandle, data);
-
-                return Task.FromResult(signature);
-            }
-            catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
-            {
-                // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED, CKR_SESSION_HANDLE_INVALID gibi hatalarda recovery dene
-                LogToFile($"SignAsync PKCS#11 hatası, session recovery deneniyor: {ex.Message}");
-
                 try
                 {
-                    // Only a Pkcs11Exception other than a wrong PIN triggers one retry on a new
-                    // session with a forced key lookup, so a wrong PIN is tried on the token once;
-                    // other exceptions and a second failure are rethrown.
-                    var session = RecoverSession(device.Library, device.Slot, pin);
-                    var privateKeyHandle = FindPrivateKey(session, device, forceRefresh: true);
+                    // hashAlg is not used; data is signed as given with CKM_RSA_PKCS, so the caller
+                    // must pass data already prepared for that mechanism, such as an encoded
+                    // DigestInfo.
+                    var session = GetOrCreateSession(device.Library, device.Slot, pin);
+                    var privateKeyHandle = FindPrivateKey(session, device);
+
+                    // Varsayılan RSA mekanizması - DigestInfo'lu veri için
+                    // NOT: Kütüphane zaten DigestInfo encoding yapıyor!
+                    // KamuSM'nin PKCS#11'de SHA384_RSA_PKCS mekanizması yok,
+                    // bu yüzden varsayılan CKM_RSA_PKCS kullanıyoruz
                     var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
                     byte[] signature = session.Sign(mechanism, privateKeyHandle, data);
 
-                    LogToFile("Session recovery başarılı - imzalama tamamlandı");
                     return Task.FromResult(signature);
                 }
-                catch (Exception recoveryEx)
+                catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
                 {
-                    LogToFile($"Session recovery başarısız: {recoveryEx.Message}");
-                    throw;
+                    // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED, CKR_SESSION_HANDLE_INVALID gibi hatalarda recovery dene
+                    LogToFile($"SignAsync PKCS#11 hatası, session recovery deneniyor: {ex.Message}");
+
+                    try
+                    {
+                        // Only a Pkcs11Exception other than a wrong PIN triggers one retry on a new
+                        // session with a forced key lookup, so a wrong PIN is tried on the token once;
+                        // other exceptions and a second failure are rethrown.
+                        var session = RecoverSession(device.Library, device.Slot, pin);
+                        var privateKeyHandle = FindPrivateKey(session, device, forceRefresh: true);
+                        var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
+                        byte[] signature = session.Sign(mechanism, privateKeyHandle, data);
+
+                        LogToFile("Session recovery başarılı - imzalama tamamlandı");
+                        return Task.FromResult(signature);
+                    }
+                    catch (Exception recoveryEx)
+                    {
+                        LogToFile($"Session recovery başarısız: {recoveryEx.Message}");
+                        throw;
+                    }
                 }
             }
         }
@@ -484,36 +489,40 @@ namespace Quadatro.SignerLibrary.Providers
 
         private byte[] SignWithECC(byte[] data, DeviceInfo device, string pin)
         {
-            LogToFile("═══════════════════════════════════════");
-            LogToFile("KAMUSM ECC İMZA İŞLEMİ BAŞLADI");
-            LogToFile("═══════════════════════════════════════");
-            LogToFile($"Veri boyutu: {data.Length} byte");
-
-            try
+            // One thread at a time uses the shared cached session, as in SignAsync.
+            lock (_sessionLock)
             {
-                // Cache'lenmiş session kullan (RecoverSession kendi içinde açabilir, çift açma yok)
-                var session = GetOrCreateSession(device.Library, device.Slot, pin);
-
-                // A Pkcs11Exception from this attempt, other than a wrong-PIN Login, leads to
-                // exactly one retry through RecoverSession.
-                return SignWithECCInternal(session, data, device);
-            }
-            catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
-            {
-                // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED gibi hatalarda recovery dene
-                LogToFile($"SignWithECC PKCS#11 hatası, session recovery deneniyor: {ex.Message}");
+                LogToFile("═══════════════════════════════════════");
+                LogToFile("KAMUSM ECC İMZA İŞLEMİ BAŞLADI");
+                LogToFile("═══════════════════════════════════════");
+                LogToFile($"Veri boyutu: {data.Length} byte");
 
                 try
                 {
-                    var session = RecoverSession(device.Library, device.Slot, pin);
-                    var sig = SignWithECCInternal(session, data, device);
-                    LogToFile("Session recovery başarılı - ECC imzalama tamamlandı");
-                    return sig;
+                    // Cache'lenmiş session kullan (RecoverSession kendi içinde açabilir, çift açma yok)
+                    var session = GetOrCreateSession(device.Library, device.Slot, pin);
+
+                    // A Pkcs11Exception from this attempt, other than a wrong-PIN Login, leads to
+                    // exactly one retry through RecoverSession.
+                    return SignWithECCInternal(session, data, device);
                 }
-                catch (Exception recoveryEx)
+                catch (Pkcs11Exception ex) when (ex.RV != CKR.CKR_PIN_INCORRECT)
                 {
-                    LogToFile($"Session recovery başarısız: {recoveryEx.Message}");
-                    throw;
+                    // CKR_DEVICE_ERROR, CKR_SESSION_CLOSED gibi hatalarda recovery dene
+                    LogToFile($"SignWithECC PKCS#11 hatası, session recovery deneniyor: {ex.Message}");
+
+                    try
+                    {
+                        var session = RecoverSession(device.Library, device.Slot, pin);
+                        var sig = SignWithECCInternal(session, data, device);
+                        LogToFile("Session recovery başarılı - ECC imzalama tamamlandı");
+                        return sig;
+                    }
+                    catch (Exception recoveryEx)
+                    {
+                        LogToFile($"Session recovery başarısız: {recoveryEx.Message}");
+                        throw;
+                    }
                 }
             }
         }

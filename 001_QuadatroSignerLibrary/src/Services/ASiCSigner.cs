@@ -371,7 +371,7 @@ namespace Quadatro.SignerLibrary.Services
         {
             // Lowercased so ".PDF" matches ".pdf"; a name with no extension gives an empty string
             // and falls to octet-stream.
-            var ext = Path.GetExtension(fileName).ToLower();
+            var ext = Path.GetExtension(fileName).ToLowerInvariant();
             return ext switch
             {
                 ".xml" => "application/xml",

@@ -156,30 +156,39 @@ namespace Quadatro.SignerLibrary.Services
                     using (var searcher = new System.Management.ManagementObjectSearcher(
                         "SELECT * FROM Win32_PnPEntity WHERE PNPClass = 'USB' OR Description LIKE '%USB%'"))
                     {
-                        foreach (System.Management.ManagementObject obj in searcher.Get())
+                        // The collection and each object hold COM resources, so both are disposed
+                        // here rather than left to finalization.
+                        using (var results = searcher.Get())
                         {
-                            try
+                            foreach (System.Management.ManagementObject obj in results)
                             {
-                                var device = new UsbDeviceInfo
+                                try
                                 {
-                                    Name = obj["Name"]?.ToString() ?? "",
-                                    Description = obj["Description"]?.ToString() ?? "",
-                                    DeviceID = obj["DeviceID"]?.ToString() ?? "",
-                                    PNPDeviceID = obj["PNPDeviceID"]?.ToString() ?? "",
-                                    Manufacturer = obj["Manufacturer"]?.ToString() ?? "",
-                                    Status = obj["Status"]?.ToString() ?? ""
-                                };
+                                    var device = new UsbDeviceInfo
+                                    {
+                                        Name = obj["Name"]?.ToString() ?? "",
+                                        Description = obj["Description"]?.ToString() ?? "",
+                                        DeviceID = obj["DeviceID"]?.ToString() ?? "",
+                                        PNPDeviceID = obj["PNPDeviceID"]?.ToString() ?? "",
+                                        Manufacturer = obj["Manufacturer"]?.ToString() ?? "",
+                                        Status = obj["Status"]?.ToString() ?? ""
+                                    };
 
-                                // Entities with no Name are dropped. IsSignatureDevice and the
-                                // naming logic depend on Name being present.
-                                if (!string.IsNullOrEmpty(device.Name))
-                                {
-                                    devices.Add(device);
+                                    // Entities with no Name are dropped. IsSignatureDevice and the
+                                    // naming logic depend on Name being present.
+                                    if (!string.IsNullOrEmpty(device.Name))
+                                    {
+                                        devices.Add(device);
+                                    }
                                 }
-                            }
-                            catch
-                            {
-                                // Bir cihaz işlenirken hata olursa devam et
+                                catch
+                                {
+                                    // Bir cihaz işlenirken hata olursa devam et
+                                }
+                                finally
+                                {
+                                    obj.Dispose();
+                                }
                             }
                         }
                     }
@@ -208,7 +217,7 @@ namespace Quadatro.SignerLibrary.Services
 
             // Name and Description are joined so a keyword in either one matches, for example
             // "Generic USB" + "Smart Card Reader".
-            string searchText = (device.Name + " " + device.Description).ToUpper();
+            string searchText = (device.Name + " " + device.Description).ToUpperInvariant();
 
             // E-imza cihaz kategorileri
             string[] signatureKeywords = new[]
@@ -219,8 +228,8 @@ namespace Quadatro.SignerLibrary.Services
                 "CERTIFICATE", "SERTIFIKA", "CRYPTO", "CRYPTOGRAPHIC"
             };
 
-            // The comparison is already case-insensitive, so ToUpper above does not change which
-            // keywords match. Matching is by substring, so "TOKEN" also matches "ETOKEN".
+            // The comparison is already case-insensitive, and ToUpperInvariant above keeps a
+            // lowercase i an I under any culture, so it does not change which keywords match. Matching is by substring, so "TOKEN" also matches "ETOKEN".
             return signatureKeywords.Any(keyword => searchText.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
