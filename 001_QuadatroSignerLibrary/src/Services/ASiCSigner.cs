@@ -120,7 +120,7 @@ namespace Quadatro.SignerLibrary.Services
 
                         // ASiC-S holds one data object under one signature; several files go into
                         // ASiC-E, where each file has a signature of its own.
-                        if (request.SignatureFormat == "ASiC-S" && files.Count(f => f.Content != null && f.Content.Length > 0) > 1)
+                        if (request.SignatureFormat == "ASiC-S" && files.Count(IsStored) > 1)
                         {
                             throw new NotSupportedException("ASiC-S tek dosya içerir; birden fazla dosya için ASiC-E kullanın");
                         }
@@ -149,7 +149,7 @@ namespace Quadatro.SignerLibrary.Services
                             {
                                 // Mirrors the skip rules of the first loop so that only files
                                 // actually placed in the container get a signature.
-                                if (string.IsNullOrEmpty(file.Name) || file.Content == null || file.Content.Length == 0)
+                                if (!IsStored(file))
                                 {
                                     continue;
                                 }
@@ -267,7 +267,7 @@ namespace Quadatro.SignerLibrary.Services
             manifest.AppendLine("<asic:ASiCManifest xmlns:asic=\"http://uri.etsi.org/02918/v1.2.1#\" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">");
 
             // Only the files placed in the container, by the same skip rules, are listed.
-            var stored = files.Where(f => !string.IsNullOrEmpty(f.Name) && f.Content != null && f.Content.Length > 0).ToList();
+            var stored = files.Where(IsStored).ToList();
             var signatures = signatureFormat == "ASiC-E"
                 ? stored.Select(f => new KeyValuePair<string, List<FileToSign>>($"META-INF/{f.Name}.p7s", new List<FileToSign> { f }))
                 : new[] { new KeyValuePair<string, List<FileToSign>>("META-INF/signature.p7s", stored) };
@@ -295,6 +295,15 @@ namespace Quadatro.SignerLibrary.Services
             manifest.AppendLine("</asic:ASiCManifest>");
 
             return manifest.ToString();
+        }
+
+        /// <summary>
+        /// The skip rules of the first loop: only a named file with content is placed in the
+        /// container.
+        /// </summary>
+        private static bool IsStored(FileToSign file)
+        {
+            return !string.IsNullOrEmpty(file.Name) && file.Content != null && file.Content.Length > 0;
         }
 
         /// <summary>
