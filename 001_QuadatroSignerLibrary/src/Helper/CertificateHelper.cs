@@ -16,7 +16,7 @@ namespace Quadatro.SignerLibrary.Helper
         {
             string oid = cert.GetKeyAlgorithm();
             // ECC OID'leri: 1.2.840.10045.2.1 (id-ecPublicKey)
-            return oid == "1.2.840.10045.2.1";
+            return oid == CryptoConstants.Oids.KeyAlgorithmEcc;
         }
 
         /// <summary>
@@ -36,15 +36,15 @@ namespace Quadatro.SignerLibrary.Helper
             string paramsHex = BitConverter.ToString(parameters).Replace("-", "");
 
             // P-384 OID: 2B81040022 (1.3.132.0.34)
-            if (paramsHex.Contains("2B81040022"))
+            if (paramsHex.Contains(CryptoConstants.Oids.CurveP384Hex))
                 return 384;
 
             // P-521 OID: 2B81040023 (1.3.132.0.35)
-            if (paramsHex.Contains("2B81040023"))
+            if (paramsHex.Contains(CryptoConstants.Oids.CurveP521Hex))
                 return 521;
 
             // P-256 OID: 2A8648CE3D030107 (1.2.840.10045.3.1.7)
-            if (paramsHex.Contains("2A8648CE3D030107"))
+            if (paramsHex.Contains(CryptoConstants.Oids.CurveP256Hex))
                 return 256;
 
             // EncodedKeyValue uzunluğundan tahmin et (fallback)
@@ -67,7 +67,7 @@ namespace Quadatro.SignerLibrary.Helper
             // false.
             string sigOid = cert.SignatureAlgorithm?.Value;
             // sha384WithRSAEncryption veya ecdsa-with-SHA384
-            return sigOid == "1.2.840.113549.1.1.12" || sigOid == "1.2.840.10045.4.3.3";
+            return sigOid == CryptoConstants.Oids.SigAlgorithmRsaSha384 || sigOid == CryptoConstants.Oids.SigAlgorithmEcdsaSha384;
         }
 
         /// <summary>

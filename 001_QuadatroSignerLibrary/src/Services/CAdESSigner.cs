@@ -244,7 +244,7 @@ namespace Quadatro.SignerLibrary.Services
             if (useSha384)
             {
                 AlgorithmIdentifier sha384Algid = new AlgorithmIdentifier(
-                    new DerObjectIdentifier("2.16.840.1.101.3.4.2.2")); // SHA-384 OID
+                    new DerObjectIdentifier(CryptoConstants.Oids.HashOidSha384));
 
                 essCert = new DerSequence(sha384Algid, certHashOctet, issuerSerial);
                 oid = PkcsObjectIdentifiers.IdAASigningCertificateV2;
@@ -273,23 +273,23 @@ namespace Quadatro.SignerLibrary.Services
             bool isECC)
         {
             DerObjectIdentifier digestAlgOid = useSha384 ?
-                new DerObjectIdentifier("2.16.840.1.101.3.4.2.2") : // SHA-384
-                new DerObjectIdentifier("2.16.840.1.101.3.4.2.1");  // SHA-256
+                new DerObjectIdentifier(CryptoConstants.Oids.HashOidSha384) :
+                new DerObjectIdentifier(CryptoConstants.Oids.HashOidSha256);
 
             string sigOidStr;
             // The signature OID must match both the key type and the digest used on the signed
             // attributes, or verifiers will reject the SignerInfo.
             if (isECC)
             {
-                sigOidStr = useSha384 ? "1.2.840.10045.4.3.3" : "1.2.840.10045.4.3.2"; // ECDSA OIDs
+                sigOidStr = useSha384 ? CryptoConstants.Oids.SigAlgorithmEcdsaSha384 : CryptoConstants.Oids.SigAlgorithmEcdsaSha256;
             }
             else
             {
-                sigOidStr = useSha384 ? "1.2.840.113549.1.1.12" : "1.2.840.113549.1.1.11"; // RSA OIDs
+                sigOidStr = useSha384 ? CryptoConstants.Oids.SigAlgorithmRsaSha384 : CryptoConstants.Oids.SigAlgorithmRsaSha256;
             }
 
             DerObjectIdentifier signatureAlgOid = new DerObjectIdentifier(sigOidStr);
-            DerObjectIdentifier dataOid = new DerObjectIdentifier("1.2.840.113549.1.7.1");
+            DerObjectIdentifier dataOid = PkcsObjectIdentifiers.Data;
 
             DerOctetString contentOctet = new DerOctetString(content);
             // The file is embedded (attached signature), so the output is always larger than the
@@ -317,7 +317,7 @@ namespace Quadatro.SignerLibrary.Services
             // The certificates field is implicit [0] over certSeq, so it holds the certificate
             // itself.
             DerSequence signedData = new DerSequence(vers, digestAlgSet, encapsulatedContent, new DerTaggedObject(false, 0, certSeq), signerInfos);
-            DerObjectIdentifier contentType = new DerObjectIdentifier("1.2.840.113549.1.7.2");
+            DerObjectIdentifier contentType = PkcsObjectIdentifiers.SignedData;
             DerSequence contentInfo = new DerSequence(contentType, new DerTaggedObject(0, signedData));
 
             return contentInfo.GetEncoded();

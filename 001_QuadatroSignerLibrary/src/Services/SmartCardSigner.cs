@@ -4,6 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using Quadatro.SignerLibrary.Helper;
 using Quadatro.SignerLibrary.Models;
 
 namespace Quadatro.SignerLibrary.Services
@@ -86,7 +87,7 @@ namespace Quadatro.SignerLibrary.Services
                         rsa = WithPin(rsa, pin);
 
                         // Hash imzalama
-                        var hashOid = "2.16.840.1.101.3.4.2.1"; // SHA256 OID
+                        var hashOid = CryptoConstants.Oids.HashOidSha256;
                         // The hash must already be the 32-byte SHA-256 result; the OID is fixed
                         // here, so a hash of any other length or algorithm produces a mismatched
                         // or rejected signature.
@@ -147,7 +148,7 @@ namespace Quadatro.SignerLibrary.Services
                             }
                             // The OID is chosen alongside the hash so SignHash receives a pair
                             // that agrees in algorithm and length.
-                            hashOid = "2.16.840.1.101.3.4.2.1"; // SHA256
+                            hashOid = CryptoConstants.Oids.HashOidSha256;
                             break;
                             
                         case "SHA-384":
@@ -155,7 +156,7 @@ namespace Quadatro.SignerLibrary.Services
                             {
                                 hash = sha384.ComputeHash(data);
                             }
-                            hashOid = "2.16.840.1.101.3.4.2.2"; // SHA384
+                            hashOid = CryptoConstants.Oids.HashOidSha384;
                             break;
                             
                         case "SHA-512":
@@ -171,7 +172,7 @@ namespace Quadatro.SignerLibrary.Services
                             {
                                 hash = sha256.ComputeHash(data);
                             }
-                            hashOid = "2.16.840.1.101.3.4.2.1"; // Default SHA256
+                            hashOid = CryptoConstants.Oids.HashOidSha256;
                             break;
                     }
 

@@ -24,8 +24,8 @@ namespace Quadatro.SignerLibrary.Services
         private readonly ISimpleLogger<XAdESSigner> _logger;
 
         // XAdES namespace'leri
-        private const string DS_NS = "http://www.w3.org/2000/09/xmldsig#";
-        private const string XADES_NS = "http://uri.etsi.org/01903/v1.3.2#";
+        private const string DS_NS = CryptoConstants.XmlDsigUris.DsNamespace;
+        private const string XADES_NS = CryptoConstants.XmlDsigUris.XadesV132Namespace;
 
         /// <summary>
         /// Constructor
@@ -84,22 +84,22 @@ namespace Quadatro.SignerLibrary.Services
                 bool useSha384 = CertificateHelper.IsSha384Preferred(cert, isECC, eccKeySize);
                 string hashAlgorithmName = useSha384 ? "SHA-384" : "SHA-256";
                 string digestMethodUri = useSha384 
-                    ? "http://www.w3.org/2001/04/xmldsig-more#sha384" 
-                    : "http://www.w3.org/2001/04/xmlenc#sha256";
+                    ? CryptoConstants.XmlDsigUris.DigestSha384
+                    : CryptoConstants.XmlDsigUris.DigestSha256;
                 
                 // SignatureMethod'u da sertifika tipine ve hash boyutuna göre belirle
                 string signatureMethodUri;
                 if (isECC)
                 {
                     signatureMethodUri = useSha384 
-                        ? "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha384"
-                        : "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
+                        ? CryptoConstants.XmlDsigUris.EcdsaSha384
+                        : CryptoConstants.XmlDsigUris.EcdsaSha256;
                 }
                 else
                 {
                     signatureMethodUri = useSha384
-                        ? "http://www.w3.org/2001/04/xmldsig-more#rsa-sha384"
-                        : "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+                        ? CryptoConstants.XmlDsigUris.RsaSha384
+                        : CryptoConstants.XmlDsigUris.RsaSha256;
                 }
                 
                 Console.WriteLine("Sertifika tipi: {0}, KeySize: {1}", isECC ? "ECC" : "RSA", eccKeySize);
