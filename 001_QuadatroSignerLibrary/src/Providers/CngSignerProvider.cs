@@ -202,13 +202,13 @@ namespace Quadatro.SignerLibrary.Providers
                 
                 // Signing needs the certificate's RSA key, held by a CSP or a CNG key storage
                 // provider. The pin argument is not passed to the key here.
-                var rsa256 = cert.GetRSAPrivateKey();
-                if (rsa256 == null)
+                var rsaKey = cert.GetRSAPrivateKey();
+                if (rsaKey == null)
                     throw new Exception("RSA private key bulunamadı");
                 // SignHash receives the already computed digest together with its algorithm, so
                 // the digest and the algorithm must always come from the same branch above.
-                byte[] sign256 = rsa256.SignHash(hash, hashName, RSASignaturePadding.Pkcs1);
-                return Task.FromResult(sign256);
+                byte[] signature = rsaKey.SignHash(hash, hashName, RSASignaturePadding.Pkcs1);
+                return Task.FromResult(signature);
             }
             finally
             {

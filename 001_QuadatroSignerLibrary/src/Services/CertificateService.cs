@@ -284,13 +284,13 @@ namespace Quadatro.SignerLibrary.Services
             try
             {
                 var publicKey = cert.PublicKey;
-                var oid = publicKey.Oid.FriendlyName;
+                var keyAlgorithmName = publicKey.Oid.FriendlyName;
 
-                if (oid != null)
+                if (keyAlgorithmName != null)
                 {
                     // Key type is judged from the OID friendly name, which can vary by platform;
                     // anything unrecognised or throwing yields "Unknown".
-                    if (oid.IndexOf("RSA", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (keyAlgorithmName.IndexOf("RSA", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         if (publicKey.Key is RSACryptoServiceProvider rsaKey)
                         {
@@ -298,8 +298,8 @@ namespace Quadatro.SignerLibrary.Services
                         }
                         return "RSA";
                     }
-                    else if (oid.IndexOf("EC", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                             oid.IndexOf("ECDSA", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (keyAlgorithmName.IndexOf("EC", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                             keyAlgorithmName.IndexOf("ECDSA", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return "ECDSA";
                     }
