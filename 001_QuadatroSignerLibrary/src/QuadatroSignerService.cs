@@ -211,10 +211,9 @@ namespace Quadatro.SignerLibrary
                     };
                 }
 
-                var hashAlg = request.HashAlgorithm;
                 // Raw signing goes through the device service, not through the provider manager
                 // used for PIN verification.
-                return await _deviceService.SignDataAsync(data, device, pin, hashAlg);
+                return await _deviceService.SignDataAsync(data, device, pin, request.HashAlgorithm);
             }
             catch (Exception ex)
             {

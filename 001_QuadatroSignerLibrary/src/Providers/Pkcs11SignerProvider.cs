@@ -213,7 +213,7 @@ namespace Quadatro.SignerLibrary.Providers
 
             var findTemplate = new List<IObjectAttribute>
             {
-                session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, (ulong)CKO.CKO_PRIVATE_KEY)
+                session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
             };
 
             var privateKeyHandles = session.FindAllObjects(findTemplate);
@@ -578,7 +578,7 @@ namespace Quadatro.SignerLibrary.Providers
                         // Token'ın sertifikaları
                         var searchTemplate = new List<IObjectAttribute>
                         {
-                            session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, (ulong)CKO.CKO_CERTIFICATE)
+                            session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
                         };
 
                         var certObjects = session.FindAllObjects(searchTemplate);
@@ -612,8 +612,8 @@ namespace Quadatro.SignerLibrary.Providers
                 {
                     var searchTemplate = new List<IObjectAttribute>
                     {
-                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, (ulong)CKO.CKO_CERTIFICATE),
-                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, (ulong)CKC.CKC_X_509)
+                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
                     };
 
                     var certObjects = session.FindAllObjects(searchTemplate);
