@@ -243,7 +243,7 @@ namespace draleVio.Business
                             this.KirmiziReceteIlacListesiSorgula(file);
                             break;
                         case "KIRMIZIRECETEYURTDISIILACLISTESISORGULA":
-                            this.KirimiziReceteYurtdisiIlacListesiSorgula(file);
+                            this.KirmiziReceteYurtdisiIlacListesiSorgula(file);
                             break;
 
                         case "TURUNCURECETEILACLISTESISORGULA":
@@ -475,7 +475,7 @@ namespace draleVio.Business
             this.ProcessResponse<draleVio.ERecete.YardimciServis.ilacListesiSorguCevapDVO>(file, _response);
         }
 
-        public void KirimiziReceteYurtdisiIlacListesiSorgula(string file)
+        public void KirmiziReceteYurtdisiIlacListesiSorgula(string file)
         {
             string content = System.IO.File.ReadAllText(file);
             string[] lines = content.Replace("\t", "").Replace("\n", "").Split(new char[] { '\r' });
