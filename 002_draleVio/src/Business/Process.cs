@@ -50,20 +50,20 @@ namespace draleVio.Business
                 security.MessageSecurityVersion = System.ServiceModel.MessageSecurityVersion.WSSecurity10WSTrustFebruary2005WSSecureConversationFebruary2005WSSecurityPolicy11BasicSecurityProfile10;
                 myBinding.Elements.Add(security);
 
-                System.ServiceModel.Channels.TextMessageEncodingBindingElement b = new System.ServiceModel.Channels.TextMessageEncodingBindingElement();
-                b.MaxReadPoolSize = 64;
-                b.MaxWritePoolSize = 16;
+                System.ServiceModel.Channels.TextMessageEncodingBindingElement encoding = new System.ServiceModel.Channels.TextMessageEncodingBindingElement();
+                encoding.MaxReadPoolSize = 64;
+                encoding.MaxWritePoolSize = 16;
                 // The service must accept SOAP 1.1 with WS-Addressing 1.0, or every call fails.
-                b.MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11WSAddressing10;
-                b.WriteEncoding = System.Text.Encoding.UTF8;
+                encoding.MessageVersion = System.ServiceModel.Channels.MessageVersion.Soap11WSAddressing10;
+                encoding.WriteEncoding = System.Text.Encoding.UTF8;
                 // The string content limit is lifted so that long text values in list responses
                 // are not rejected. Array, depth and name-table limits stay at the given values.
-                b.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-                b.ReaderQuotas.MaxArrayLength = 16384;
-                b.ReaderQuotas.MaxBytesPerRead = 20480;
-                b.ReaderQuotas.MaxNameTableCharCount = 16384;
-                b.ReaderQuotas.MaxDepth = 32;
-                myBinding.Elements.Add(b);
+                encoding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                encoding.ReaderQuotas.MaxArrayLength = 16384;
+                encoding.ReaderQuotas.MaxBytesPerRead = 20480;
+                encoding.ReaderQuotas.MaxNameTableCharCount = 16384;
+                encoding.ReaderQuotas.MaxDepth = 32;
+                myBinding.Elements.Add(encoding);
 
                 System.ServiceModel.Channels.HttpsTransportBindingElement transport = new System.ServiceModel.Channels.HttpsTransportBindingElement();
                 // Allows responses of up to about 1 GB. The large drug lists come back in one
