@@ -67,7 +67,7 @@ namespace draleVio
                 // WriteAllText replaces the log, so only the most recent failure is kept, followed
                 // by its stack trace.
                 File.WriteAllText("hata.txt", ex.Message);
-                File.AppendAllText("hata.txt", ex.StackTrace?.ToString());
+                File.AppendAllText("hata.txt", ex.StackTrace);
             }
         }
 

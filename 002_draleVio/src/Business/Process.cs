@@ -1,4 +1,3 @@
-using draleVio.Business;
 using System;
 using System.Linq;
 using System.Text;
@@ -75,7 +74,7 @@ namespace draleVio.Business
                 // transport. When the upper-cased value contains the configured text, a fresh
                 // transport element replaces the first one. It routes through a fixed proxy and
                 // turns off the default system proxy.
-                if (System.Configuration.ConfigurationManager.AppSettings["Customer"]?.ToString()?.ToUpper().Contains("RALDALIX") ?? false)
+                if (System.Configuration.ConfigurationManager.AppSettings["Customer"]?.ToUpper().Contains("RALDALIX") ?? false)
                 {
                     // This is a new element, so every setting from the default transport is set
                     // again here.
@@ -96,8 +95,8 @@ namespace draleVio.Business
 
                 // The key is read as "URLYardimici". If it is absent, the built-in address is
                 // used.
-                string URLYardimci = System.Configuration.ConfigurationManager.AppSettings["URLYardimici"] == null ? @"https://medeczane.sgk.gov.tr/medula/eczane/saglikTesisiYardimciIslemleriWS" : System.Configuration.ConfigurationManager.AppSettings["URLYardimici"].ToString();
-                string URLRecete = System.Configuration.ConfigurationManager.AppSettings["URLRecete"] == null ? @"https://medeczane.sgk.gov.tr/medula/eczane/saglikTesisiReceteIslemleriWS" : System.Configuration.ConfigurationManager.AppSettings["URLRecete"].ToString();
+                string URLYardimci = System.Configuration.ConfigurationManager.AppSettings["URLYardimici"] == null ? @"https://medeczane.sgk.gov.tr/medula/eczane/saglikTesisiYardimciIslemleriWS" : System.Configuration.ConfigurationManager.AppSettings["URLYardimici"];
+                string URLRecete = System.Configuration.ConfigurationManager.AppSettings["URLRecete"] == null ? @"https://medeczane.sgk.gov.tr/medula/eczane/saglikTesisiReceteIslemleriWS" : System.Configuration.ConfigurationManager.AppSettings["URLRecete"];
                 // Test overrides any configured URLs. Since Start sets Test before dispatch but
                 // the clients are built only once, the test endpoints apply only if the first
                 // request on this instance carried the test marker.
@@ -359,7 +358,7 @@ namespace draleVio.Business
                     sb.AppendLine("[HATA]");
                     sb.AppendLine("İşleminiz gerçekleştirilemedi !");
                     sb.AppendLine(ex.Message);
-                    sb.AppendLine(ex.StackTrace.ToString());
+                    sb.AppendLine(ex.StackTrace);
 
                     if (ex.InnerException != null)
                     {
@@ -1041,14 +1040,14 @@ namespace draleVio.Business
             // Commas and dots are replaced so the name does not depend on the decimal separator.
             // For example, 45296789.123 becomes "45296789_123.tmp". Two requests in the same
             // millisecond get the same name, so any leftover file is deleted first.
-            string xmlUri = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.ToString().Replace("draleVio.exe", "")) + @"\" + System.DateTime.Now.TimeOfDay.TotalMilliseconds.ToString().Replace(",", "_").Replace(".", "_") + ".tmp";
+            string xmlUri = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.Replace("draleVio.exe", "")) + @"\" + System.DateTime.Now.TimeOfDay.TotalMilliseconds.ToString().Replace(",", "_").Replace(".", "_") + ".tmp";
 
             if (System.IO.File.Exists(xmlUri))
             {
                 System.IO.File.Delete(xmlUri);
             }
 
-            System.IO.File.WriteAllText(xmlUri, xml.ToString());
+            System.IO.File.WriteAllText(xmlUri, xml);
             draleVio.EImza.Forms.FrmImzala frmImzala = new draleVio.EImza.Forms.FrmImzala(xmlUri);
 
             // The signing form's result decides the path. Only DialogResult.OK leads to the
@@ -1302,7 +1301,7 @@ namespace draleVio.Business
             {
                 // The temp file name is built as in ImzaliEReceteSil, so the same same-millisecond
                 // rule applies.
-                string xmlUri = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.ToString().Replace("draleVio.exe", "")) + @"\" + System.DateTime.Now.TimeOfDay.TotalMilliseconds.ToString().Replace(",", "_").Replace(".", "_") + ".tmp";
+                string xmlUri = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.Replace("draleVio.exe", "")) + @"\" + System.DateTime.Now.TimeOfDay.TotalMilliseconds.ToString().Replace(",", "_").Replace(".", "_") + ".tmp";
 
                 if (System.IO.File.Exists(xmlUri))
                 {
