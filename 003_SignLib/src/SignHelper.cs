@@ -87,7 +87,7 @@ namespace SignLib
             }
         }
 
-        /// CreateOptimalSigner - Direct signing approach (like test project but simplified)
+        /// Creates the signer on the card in the first terminal for the certificate's algorithm
         private BaseSigner CreateOptimalSigner(ECertificate signingCert, string pinno, string debugLogPath = null)
         {
             // Determine algorithm type
@@ -101,7 +101,7 @@ namespace SignLib
             
             if (detectedAlgorithm == "ECDSA")
             {
-                // For ECDSA certificates, use exact same approach as p12 test project
+                // For ECDSA certificates, the card signs with the algorithm ECUtil finds for the curve
                 if (debugLogPath != null)
                 {
                     File.AppendAllText(debugLogPath, "Creating ECDSA signer using test project approach...\n");
@@ -115,7 +115,7 @@ namespace SignLib
                     
                     if (sigAlg.getAsymmetricAlg().Equals(AsymmetricAlg.ECDSA))
                     {
-                        // Use ECUtil exactly like test project
+                        // The signature algorithm that fits the certificate's curve
                         var convenientECSigAlg = ECUtil.getConvenientECSignatureAlgForECCertificate(signingCert);
                         string customAlgorithm = convenientECSigAlg.ToString();
                         
@@ -135,7 +135,7 @@ namespace SignLib
                         long slotId = slotCardType.getmObj1();
                         CardType cardType = slotCardType.getmObj2();
                         
-                        // Try both P11SmartCard approach first
+                        // Try the P11SmartCard approach first
                         try
                         {
                             IBaseSmartCard card = new P11SmartCard(cardType);
@@ -236,7 +236,7 @@ namespace SignLib
 
             try
             {
-                // Create project 4 specific debug log
+                // Debug log beside the source file
                 debugLogPath = Path.Combine(Path.GetDirectoryName(sourceFilePath), "project4_signing_log.txt");
                 File.WriteAllText(debugLogPath, $"=== PROJECT 4 SIGNING LOG - {DateTime.Now} ===\n");
                 
@@ -248,7 +248,6 @@ namespace SignLib
                 tr.gov.tubitak.uekae.esya.api.xmlsignature.Context oContext =
                     new tr.gov.tubitak.uekae.esya.api.xmlsignature.Context(RootAppPath);
                 
-                // For ECDSA certificates - same settings as test project
                 oContext.ValidateCertificates = false; // ECDSA certificates often fail standard validation
                 
                 File.AppendAllText(debugLogPath, $"Context created with directory: {RootAppPath}\n");
@@ -286,24 +285,24 @@ namespace SignLib
                 }
                 catch {}
                 
-                // ANA PROJE PATTERN - Certificate validation + logout (like Form.cs does)
+                // Certificate validation, then logout
                 File.AppendAllText(debugLogPath, "=== CERTIFICATE VALIDATION (ANA PROJE PATTERN) ===\n");
                 IslemSonuc validationResult = isValidCertificate(maliMuhurSertifikaXML);
                 if (validationResult.sonuc == false)
                 {
                     File.AppendAllText(debugLogPath, $"Certificate validation failed: {validationResult.msj}\n");
                     File.AppendAllText(debugLogPath, "⚠️ Certificate validation failed but continuing (like ana proje)\n");
-                    // Continue with signing even if validation fails, like ana proje does
+                    // Signing goes on even if validation fails
                 }
                 else
                 {
                     File.AppendAllText(debugLogPath, "✅ Certificate validation successful\n");
                 }
                 
-                // ANA PROJE PATTERN - Logout before signing (like Form.cs IntStatictoSignFile does)
+                // Logout before signing
                 if (pinno != string.Empty) smartCardManager.logout();
 
-                // ANA PROJE - SIGNING PROCESS (like Form.cs IntStatictoSignFile)
+                // Signing
                 File.AppendAllText(debugLogPath, "Using CreateOptimalSigner - ana proje exact approach\n");
                 
                 BaseSigner signerXML = CreateOptimalSigner(maliMuhurSertifikaXML, pinno, debugLogPath);
@@ -394,7 +393,7 @@ namespace SignLib
             }
             catch (tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignatureException xmlSignatureException)
             {
-                // Project 4 specific error logging
+                // Error logging
                 if (debugLogPath != null)
                 {
                     File.AppendAllText(debugLogPath, "=== XML SIGNATURE ERROR ===\n");
@@ -426,7 +425,7 @@ namespace SignLib
             }
             catch (Exception exception)
             {
-                // Project 4 specific error logging
+                // Error logging
                 if (debugLogPath != null)
                 {
                     File.AppendAllText(debugLogPath, "=== GENERAL ERROR ===\n");
