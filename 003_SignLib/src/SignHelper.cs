@@ -231,7 +231,7 @@ namespace SignLib
         {
             IslemSonuc sonuc = new IslemSonuc();
             string filePath = null;
-            string xmlName = null;
+            string tempFilePath = null;
             string debugLogPath = null;
 
             try
@@ -263,7 +263,7 @@ namespace SignLib
                 //temp xml file create (NAME.tmp whatever the source's extension, so the signed
                 //NAME.xml.xsig never takes the source's own path)
                 filePath = fileDirectory + "\\" + Path.GetFileNameWithoutExtension(fileInfo.Name) + ".tmp";
-                xmlName = filePath;
+                tempFilePath = filePath;
 
                 File.WriteAllBytes(filePath, content);
                 signature.addDocument(filePath, null, true);
@@ -271,7 +271,7 @@ namespace SignLib
                 File.AppendAllText(debugLogPath, "XMLSignature initialized and document added\n");
 
                 //get certificate (no validation for ECDSA compatibility)
-                var maliMuhurSertifikaXML =
+                var signingCertificate =
                     smartCardManager.getSignatureCertificate(true, false);
                     
                 File.AppendAllText(debugLogPath, $"Certificate obtained\n");
@@ -279,15 +279,15 @@ namespace SignLib
                 // Debug certificate info
                 try
                 {
-                    File.AppendAllText(debugLogPath, $"Certificate Subject: {maliMuhurSertifikaXML.getSubject()?.ToString() ?? "NULL"}\n");
-                    File.AppendAllText(debugLogPath, $"Certificate Serial: {maliMuhurSertifikaXML.getSerialNumber()?.ToString() ?? "NULL"}\n");
-                    File.AppendAllText(debugLogPath, $"Is Qualified: {maliMuhurSertifikaXML.isQualifiedCertificate()}\n");
+                    File.AppendAllText(debugLogPath, $"Certificate Subject: {signingCertificate.getSubject()?.ToString() ?? "NULL"}\n");
+                    File.AppendAllText(debugLogPath, $"Certificate Serial: {signingCertificate.getSerialNumber()?.ToString() ?? "NULL"}\n");
+                    File.AppendAllText(debugLogPath, $"Is Qualified: {signingCertificate.isQualifiedCertificate()}\n");
                 }
                 catch {}
                 
                 // Certificate validation, then logout
                 File.AppendAllText(debugLogPath, "=== CERTIFICATE VALIDATION (ANA PROJE PATTERN) ===\n");
-                IslemSonuc validationResult = isValidCertificate(maliMuhurSertifikaXML);
+                IslemSonuc validationResult = isValidCertificate(signingCertificate);
                 if (validationResult.sonuc == false)
                 {
                     File.AppendAllText(debugLogPath, $"Certificate validation failed: {validationResult.msj}\n");
@@ -305,11 +305,11 @@ namespace SignLib
                 // Signing
                 File.AppendAllText(debugLogPath, "Using CreateOptimalSigner - ana proje exact approach\n");
                 
-                BaseSigner signerXML = CreateOptimalSigner(maliMuhurSertifikaXML, pinno, debugLogPath);
+                BaseSigner signerXML = CreateOptimalSigner(signingCertificate, pinno, debugLogPath);
                 
                 File.AppendAllText(debugLogPath, $"Final signer type: {signerXML?.GetType()?.Name ?? "NULL"}\n");
 
-                signature.addKeyInfo(maliMuhurSertifikaXML);
+                signature.addKeyInfo(signingCertificate);
                 
                 File.AppendAllText(debugLogPath, "Key info added to XMLSignature\n");
 
@@ -365,7 +365,7 @@ namespace SignLib
                         // Re-read the document
                         var manualContent = File.ReadAllBytes(filePath);
                         manualSignature.addDocument(filePath, null, true);
-                        manualSignature.addKeyInfo(maliMuhurSertifikaXML);
+                        manualSignature.addKeyInfo(signingCertificate);
                         
                         // Try signing with manual method
                         manualSignature.sign(signerXML);
@@ -457,9 +457,9 @@ namespace SignLib
             finally
             {
                 // The temporary copy goes after every run; a source that is itself NAME.tmp stays.
-                if (xmlName != null && !string.Equals(Path.GetFullPath(xmlName), Path.GetFullPath(sourceFilePath), StringComparison.OrdinalIgnoreCase))
+                if (tempFilePath != null && !string.Equals(Path.GetFullPath(tempFilePath), Path.GetFullPath(sourceFilePath), StringComparison.OrdinalIgnoreCase))
                 {
-                    File.Delete(xmlName);
+                    File.Delete(tempFilePath);
                 }
             }
         }
