@@ -39,7 +39,7 @@ namespace SignLib
             {
                 ValidationPolicy policy = CertValidationPolicyManager.getInstance().getValidationPolicy();
                 ValidationSystem vs = CertificateValidation.createValidationSystem(policy);
-                vs.setBaseValidationTime(new DateTime?(DateTime.UtcNow));
+                vs.setBaseValidationTime(DateTime.UtcNow);
 
                 CertificateStatusInfo inf = CertificateValidation.validateCertificate(vs, certificate);
                 CertificateStatus status = inf.getCertificateStatus();
@@ -242,7 +242,7 @@ namespace SignLib
                 
                 //change directory path for certificates
                 string RootAppPath = Path.GetDirectoryName(
-                    System.Reflection.Assembly.GetEntryAssembly().Location.ToString().Replace("GarviRen.exe", ""));
+                    System.Reflection.Assembly.GetEntryAssembly().Location.Replace("GarviRen.exe", ""));
                 Directory.SetCurrentDirectory(RootAppPath);
 
                 tr.gov.tubitak.uekae.esya.api.xmlsignature.Context oContext =
@@ -257,7 +257,7 @@ namespace SignLib
                 string fileDirectory = fileInfo.Directory.FullName;
                 tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature signature =
                     new tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature(oContext);
-                signature.SigningTime = new DateTime?(DateTime.Now);
+                signature.SigningTime = DateTime.Now;
 
                 var content = System.IO.File.ReadAllBytes(sourceFilePath);
                 //temp xml file create (NAME.tmp whatever the source's extension, so the signed
@@ -360,7 +360,7 @@ namespace SignLib
                         manualContext.ValidateCertificates = false;
                         
                         var manualSignature = new tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature(manualContext);
-                        manualSignature.SigningTime = new DateTime?(DateTime.Now);
+                        manualSignature.SigningTime = DateTime.Now;
                         
                         // Re-read the document
                         var manualContent = File.ReadAllBytes(filePath);
@@ -414,11 +414,11 @@ namespace SignLib
                 }
                 if (xmlSignatureException.StackTrace != null)
                 {
-                    sonuc.msj += "\r\nXMLSignatureException StackTrace Hatası:" + xmlSignatureException.StackTrace.ToString();
+                    sonuc.msj += "\r\nXMLSignatureException StackTrace Hatası:" + xmlSignatureException.StackTrace;
                 }
                 if (xmlSignatureException.InnerException?.StackTrace != null)
                 {
-                    sonuc.msj += "\r\nXMLSignatureException InnerException.StackTrace Hatası:" + xmlSignatureException.InnerException.StackTrace.ToString();
+                    sonuc.msj += "\r\nXMLSignatureException InnerException.StackTrace Hatası:" + xmlSignatureException.InnerException.StackTrace;
                 }
                 sonuc.sonuc = false;
                 return sonuc;
@@ -445,11 +445,11 @@ namespace SignLib
                 }
                 if (exception.StackTrace != null)
                 {
-                    sonuc.msj += "\r\nGenel Exception StackTrace Hatası:" + exception.StackTrace.ToString();
+                    sonuc.msj += "\r\nGenel Exception StackTrace Hatası:" + exception.StackTrace;
                 }
                 if (exception.InnerException?.StackTrace != null)
                 {
-                    sonuc.msj += "\r\nGenel Exception InnerException.StackTrace Hatası:" + exception.InnerException.StackTrace.ToString();
+                    sonuc.msj += "\r\nGenel Exception InnerException.StackTrace Hatası:" + exception.InnerException.StackTrace;
                 }
                 sonuc.sonuc = false;
                 return sonuc;
